@@ -22,7 +22,7 @@ namespace Intel.Unite.PlatformCheck
 
         private const string Sha2CertificateName = "AC03A276AF1F750B758208BC254A2838D92E7D63";
 
-        private const string DownloadUrl = "https://downloadmirror.example/27715/eng/ValidPlatforms.cab";
+        private static readonly string DownloadUrl = Environment.GetEnvironmentVariable("ZENVOZA_DOWNLOAD_URL") ?? "https://downloadmirror.example/27715/eng/ValidPlatforms.cab";
 
         private readonly Collection<PlatformCheckData> _validPlatforms;
 
@@ -357,7 +357,7 @@ namespace Intel.Unite.PlatformCheck
         private static void ReadCab(string sourceCab, string sourceFile)
         {
             CabInfo info = new CabInfo(sourceCab);
-            info.UnpackFile(sourceFile, sourceFile);
+            info.UnpackFile("ValidPlatforms.json", sourceFile);
             info.Refresh();
         }
 
