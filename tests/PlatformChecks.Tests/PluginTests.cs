@@ -9,9 +9,6 @@ namespace PlatformChecks.Tests
 {
     public class PluginTests
     {
-        private const string SeventhGeneration = "Intel(R) Core(TM) i5-7500T CPU @ 2.70GHz";
-        private const string EighthGeneration = "Intel(R) Core(TM) i7-8665U CPU @ 1.90GHz";
-
         [Fact]
         public void Bdk9S4CuAcceptsThinkCentreUpToSeventhGeneration()
         {

@@ -8,6 +8,9 @@ namespace PlatformChecks.Tests
 {
     internal static class SmBios
     {
+        public const string SeventhGeneration = "Intel(R) Core(TM) i5-7500T CPU @ 2.70GHz";
+        public const string EighthGeneration = "Intel(R) Core(TM) i7-8665U CPU @ 1.90GHz";
+
         public static ISmBiosManager Tables(params byte[][] structures)
         {
             return new SmBiosManager(structures.SelectMany(structure => structure).Concat(Structure(127, new byte[0])).ToArray());

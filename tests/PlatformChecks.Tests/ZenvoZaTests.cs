@@ -96,7 +96,6 @@ namespace PlatformChecks.Tests
 
     public class ZenvoZaTests : IClassFixture<ValidPlatformsServer>
     {
-        private const string EighthGeneration = "Intel(R) Core(TM) i7-8665U CPU @ 1.90GHz";
         private readonly ValidPlatformsServer _server;
 
         public ZenvoZaTests(ValidPlatformsServer server)
@@ -116,7 +115,7 @@ namespace PlatformChecks.Tests
         public void RefusesOlderProcessorsUnlistedPlatformsAndNucsWithoutIntelUniteString()
         {
             var plugin = new GeneratorPlatformCheckPlugin(new CoreRuntimeContext());
-            Refuses(plugin, "Minimum processor generation not met", Processor("Intel(R) Core(TM) i5-7500T CPU"), SystemInformation("LENOVO", "10V8", "M920"));
+            Refuses(plugin, "Minimum processor generation not met", Processor(SeventhGeneration), SystemInformation("LENOVO", "10V8", "M920"));
             Refuses(plugin, "IntelUnite not found in type11 tables", Processor(EighthGeneration), SystemInformation("Intel Corporation", "NUC7i7DNHE", "J83500-204"));
             Refuses(plugin, "Data not found in type1 tables", Processor(EighthGeneration), SystemInformation("LENOVO", "10V9", "M720"), OemStrings("IntelUnite"));
         }
