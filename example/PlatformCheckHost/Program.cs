@@ -13,7 +13,17 @@ namespace PlatformCheckHost
         {
             var smbios = new SmBiosManager(File.ReadAllBytes(args.Length > 0 ? args[0] : "/sys/firmware/dmi/tables/DMI"));
             var pluginTypes = Directory.GetFiles(AppContext.BaseDirectory, "*.dll")
-                .SelectMany(file => Assembly.LoadFrom(file).GetTypes())
+                .SelectMany(file =>
+                {
+                    try
+                    {
+                        return Assembly.LoadFrom(file).GetTypes();
+                    }
+                    catch (Exception exception) when (exception is BadImageFormatException || exception is ReflectionTypeLoadException)
+                    {
+                        return Type.EmptyTypes;
+                    }
+                })
                 .Where(type => !type.IsAbstract && typeof(IVproAndPlatformCheckPlugin).IsAssignableFrom(type));
             var valid = false;
             foreach (var pluginType in pluginTypes)

@@ -94,7 +94,13 @@ namespace PlatformChecks.Tests
         }
     }
 
-    public class ZenvoZaTests : IClassFixture<ValidPlatformsServer>
+    [CollectionDefinition("ValidPlatforms")]
+    public class ValidPlatformsCollection : ICollectionFixture<ValidPlatformsServer>
+    {
+    }
+
+    [Collection("ValidPlatforms")]
+    public class ZenvoZaTests
     {
         private readonly ValidPlatformsServer _server;
 
