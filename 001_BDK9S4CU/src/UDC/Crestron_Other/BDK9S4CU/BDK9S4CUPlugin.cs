@@ -39,12 +39,12 @@ namespace Intel.Unite.PlatformCheck
         {
             var MaximumProcessorGeneration = 7;
             var type4s = smbios.GetTablesByType(4);
-            ProcessorGenerationCheckResult result2 = PlatformCheckHelper.GetProcessorGeneration(type4s[0].strings);
-            if (!result2.Success)
-                throw new SmBiosDataMissingException($"Error finding processor generation.{result2.ErrorMessage}");
+            ProcessorGenerationCheckResult result = PlatformCheckHelper.GetProcessorGeneration(type4s[0].strings);
+            if (!result.Success)
+                throw new SmBiosDataMissingException($"Error finding processor generation.{result.ErrorMessage}");
 
-            if (result2.Generation > MaximumProcessorGeneration)
-                throw new SmBiosDataMissingException($"Maximum processor generation not met. Expected {MaximumProcessorGeneration}, actual {result2.Generation}. This platform should be checked by another Platform check");
+            if (result.Generation > MaximumProcessorGeneration)
+                throw new SmBiosDataMissingException($"Maximum processor generation not met. Expected {MaximumProcessorGeneration}, actual {result.Generation}. This platform should be checked by another Platform check");
 
             SearchInSmBios(smbios);
             _coreRuntimeContext.LogManager.LogMessage(LogLevel.Info, CONST_CLASS_NAME, PluginInfo.Name + " Platform Check (SKU) is: Valid");
