@@ -85,7 +85,7 @@ namespace Intel.Unite.PlatformCheck
        
         public IChecker Checker { get; set; }
 
-        public PlatformCheckPlugin(CoreRuntimeContext coreRuntimeCoreRuntimeContext)
+        public PlatformCheckPlugin(CoreRuntimeContext coreRuntimeContext)
         {
             PluginInfo = new PluginInfo
             {
@@ -95,8 +95,8 @@ namespace Intel.Unite.PlatformCheck
                 Description = "Dell Platform Check Plugin.",
                 Id = Guid.NewGuid()
             };
-            Checker = new Gf26S5O5Checker(coreRuntimeCoreRuntimeContext);
-            _coreRuntimeContext = coreRuntimeCoreRuntimeContext;
+            Checker = new Gf26S5O5Checker(coreRuntimeContext);
+            _coreRuntimeContext = coreRuntimeContext;
         }
 
         public void IsValidSku(ISmBiosManager smbios)
