@@ -71,10 +71,10 @@ namespace Intel.Unite.PlatformCheck
                     {
                         if (smBiosTable.FormattedData.Length >= 6)
                         {
-                            var manfany = smBiosTable.strings[smBiosTable.FormattedData[4] - 1];//Corporation
-                            if (Checker.CheckCorporation(manfany))
+                            var manufacturer = smBiosTable.strings[smBiosTable.FormattedData[4] - 1];//Corporation
+                            if (Checker.CheckCorporation(manufacturer))
                             {
-                                _coreRuntimeContext.LogManager.LogMessage(LogLevel.Debug, CONST_CLASS_NAME, $"Corporation-Check found: {manfany}");
+                                _coreRuntimeContext.LogManager.LogMessage(LogLevel.Debug, CONST_CLASS_NAME, $"Corporation-Check found: {manufacturer}");
                                 var products = new List<string> {smBiosTable.strings[smBiosTable.FormattedData[5] - 1].Trim()};
                                 if (Checker.CheckProduct(products))
                                 {
