@@ -18,7 +18,7 @@ namespace Intel.Unite.PlatformCheck
     {
         #region Fields
 
-        private const string Nonce = "ZenvoZaCheckPlugin";
+        private const string Salt = "ZenvoZaCheckPlugin";
 
         private const string Sha2CertificateName = "AC03A276AF1F750B758208BC254A2838D92E7D63";
 
@@ -153,21 +153,21 @@ namespace Intel.Unite.PlatformCheck
             {
                 if (File.Exists(file))
                 {
-                    string isHashValid;
+                    string hash;
                     if (
                         SignatureValidation.IsCertificateValid(file, ValidCertificates,
-                            out isHashValid))
+                            out hash))
                     {
                         string sourceFile = $@"{Path.GetTempPath()}\ValidPlatforms.json";
                         ReadCab(file, sourceFile);
 
                         byte[] bytesToBeDecrypted = File.ReadAllBytes(sourceFile);
-                        byte[] actualKey = Encoding.UTF8.GetBytes(isHashValid);
+                        byte[] actualKey = Encoding.UTF8.GetBytes(hash);
                         byte[] bytesDecrypted = AesDecrypt(bytesToBeDecrypted, actualKey);
 
-                        string passPhrase = Encoding.UTF8.GetString(bytesDecrypted);
+                        string json = Encoding.UTF8.GetString(bytesDecrypted);
 
-                        Collection<PlatformCheckData> actualCollection = JsonConvert.DeserializeObject<Collection<PlatformCheckData>>(passPhrase);
+                        Collection<PlatformCheckData> actualCollection = JsonConvert.DeserializeObject<Collection<PlatformCheckData>>(json);
                         foreach (PlatformCheckData platformCheckData in actualCollection)
                         {
                             collection.Add(platformCheckData);
@@ -222,21 +222,21 @@ namespace Intel.Unite.PlatformCheck
             {
                 if (File.Exists(localCabFileName))
                 {
-                    string isHashValid;
+                    string hash;
                     if (
                         SignatureValidation.IsCertificateValid(localCabFileName, ValidCertificates,
-                            out isHashValid))
+                            out hash))
                     {
                         string sourceFile = $@"{Path.GetTempPath()}\ValidPlatforms.json";
                         ReadCab(localCabFileName, sourceFile);
 
                         byte[] bytesToBeDecrypted = File.ReadAllBytes(sourceFile);
-                        byte[] actualKey = Encoding.UTF8.GetBytes(isHashValid);
+                        byte[] actualKey = Encoding.UTF8.GetBytes(hash);
                         byte[] bytesDecrypted = AesDecrypt(bytesToBeDecrypted, actualKey);
 
-                        string passPhrase = Encoding.UTF8.GetString(bytesDecrypted);
+                        string json = Encoding.UTF8.GetString(bytesDecrypted);
 
-                        Collection<PlatformCheckData> toDeserialize = JsonConvert.DeserializeObject<Collection<PlatformCheckData>>(passPhrase);
+                        Collection<PlatformCheckData> toDeserialize = JsonConvert.DeserializeObject<Collection<PlatformCheckData>>(json);
                         foreach (PlatformCheckData platformCheckData in toDeserialize)
                         {
                             _validPlatforms.Add(platformCheckData);
@@ -329,7 +329,7 @@ namespace Intel.Unite.PlatformCheck
         public static byte[] AesDecrypt(byte[] bytesToBeDecrypted, byte[] passwordBytes)
         {
             byte[] decryptedBytes;
-            byte[] saltBytes = Encoding.UTF8.GetBytes(Nonce);
+            byte[] saltBytes = Encoding.UTF8.GetBytes(Salt);
 
             using (MemoryStream ms = new MemoryStream())
             {
